@@ -13,8 +13,8 @@ namespace SpectronPackager
         /// The fixed seed gives the same padding bytes on every run, so rebuilds come out
         /// byte-identical.
         /// </summary>
-        public static Random RNG = new Random(0x2001f);
-        const int LEN = 2;
+        public static Random RNG = new Random(SNAP_LEN);
+        const int ENTRY_LEN = 2;
         const int SNAP_LEN = 0x2001f; // 131103
         const int SNAP_PADLEN = 0x22000; // 139264
         const int BANK_PADLEN = 0x2000; // 8192
@@ -53,12 +53,12 @@ namespace SpectronPackager
             List<byte> bl = File.ReadAllBytes(bankList).ToList<byte>();
 
             // Each entry is two bytes, and an odd trailing byte is ignored.
-            int bankCount = bl.Count / 2;
+            int bankCount = bl.Count / ENTRY_LEN;
 
             for (int i = 0, j = 0; i < bankCount; i++)
             {
 
-                byte[] bank = bl.GetRange(j, LEN).ToArray();
+                byte[] bank = bl.GetRange(j, ENTRY_LEN).ToArray();
 
                 int b = bank[0];
                 string padding = ConfigurationManager.AppSettings["BankFileNumberPadding"] ?? "";
@@ -89,7 +89,7 @@ namespace SpectronPackager
 
                 sp.AddRange(ba);
 
-                j += LEN;
+                j += ENTRY_LEN;
             }
             // This overwrites the source snapshot. If its extension is already snx, both writes go
             // to the same file.
