@@ -47,10 +47,10 @@ namespace SpectronPackager
             // The snapshot is cut or filled to exactly 139264 bytes, so bank data always starts at
             // that offset.
             Pad(ref snap, SNAP_PADLEN);
-            List<byte> sp = snap.ToList<byte>();
+            List<byte> sp = snap.ToList();
 
             string bankList = Path.Combine(exeDir, "build", "BankList.bin");
-            List<byte> bl = File.ReadAllBytes(bankList).ToList<byte>();
+            List<byte> bl = File.ReadAllBytes(bankList).ToList();
 
             // Each entry is two bytes, and an odd trailing byte is ignored.
             int bankCount = bl.Count / ENTRY_LEN;
@@ -60,7 +60,6 @@ namespace SpectronPackager
 
                 byte[] bank = bl.GetRange(j, ENTRY_LEN).ToArray();
 
-                int b = bank[0];
                 string padding = ConfigurationManager.AppSettings["BankFileNumberPadding"] ?? "";
                 Int32.TryParse(padding, out int padNum);
                 // The file number comes from the second byte. For example, 7 with padding 3
@@ -101,7 +100,7 @@ namespace SpectronPackager
             int l = Bytes.Length;
             // Array.Resize also truncates, so input longer than Length loses its tail.
             Array.Resize(ref Bytes, Length);
-            for (int i = l; i < Bytes.Length; i++) Bytes[i] = Convert.ToByte((int)(RNG.Next(0x100)));
+            for (int i = l; i < Bytes.Length; i++) Bytes[i] = Convert.ToByte(RNG.Next(0x100));
         }
 
 
