@@ -40,10 +40,10 @@ namespace SpectronPackager
             string exeDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             string appDir = ConfigurationManager.AppSettings["ProjectDir"] ?? "";
             exeDir = Path.Combine(exeDir, appDir);
-            string snx = Path.Combine(exeDir, "bin", SnapName);
-            string snxFile = Path.ChangeExtension(snx, "snx");
+            string snapFile = Path.Combine(exeDir, "bin", SnapName);
+            string snxFile = Path.ChangeExtension(snapFile, "snx");
 
-            byte[] snap = File.ReadAllBytes(snx);
+            byte[] snap = File.ReadAllBytes(snapFile);
             // The snapshot is cut or filled to exactly 139264 bytes, so bank data always starts at
             // that offset.
             Pad(ref snap, SNAP_PADLEN);
@@ -92,7 +92,7 @@ namespace SpectronPackager
             }
             // This overwrites the source snapshot. If its extension is already snx, both writes go
             // to the same file.
-            File.WriteAllBytes(snx, sp.ToArray());
+            File.WriteAllBytes(snapFile, sp.ToArray());
             File.WriteAllBytes(snxFile, sp.ToArray());
         }
         public static void Pad(ref byte[] Bytes, int Length)
